@@ -3,7 +3,6 @@ using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Security;
-using System.Windows.Forms;
 using System.Linq;
 
 namespace ObtaTix
@@ -11,7 +10,7 @@ namespace ObtaTix
     public static class Import
     {
         // racchiude un valore tra apici singoli per PowerShell
-        private static string PsQuote(string valore)
+        internal static string PsQuote(string valore)
         {
             // Wraps a value as a PowerShell single-quoted literal, where only the quote itself
             // needs escaping, by doubling it. For example O'Brien becomes 'O''Brien', and null
@@ -28,9 +27,7 @@ namespace ObtaTix
                 // "F" in every outcome branch and in the catch below.
                 varglobal.status = "C";
                 varglobal.ini.IniWriteValue("STATUS", "Status", varglobal.status);
-                // The hour has no fixed width, so these stamps are not all the same length and do
-                // not sort reliably as text.
-                varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHmmss"));
+                varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHHmmss"));
 
                 varglobal.importstatus = "ToBeStarted";
 
@@ -150,7 +147,7 @@ namespace ObtaTix
                 script = script + "}" + Environment.NewLine
                 + "catch {\"ERRORE\"; [ObtaTix.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" + Environment.NewLine +
                     "$cat=new-object string[] $ErrN; $act=new-object string[] $ErrN; $Reas=new-object string[] $ErrN;$TargetN=new-object string[] $ErrN; $TargetT=new-object string[] $ErrN;$invkInfo=new-object string[] $ErrN; $ExceptMess=new-object string[] $ErrN;" + Environment.NewLine +
-                    "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
+                    "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT[$i]=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
                 "[ObtaTix.ErrorLogIniWrite]::WriteError($ErrN, $cat, $act, $Reas, $TargetN, $TargetT, $invkInfo, $ExceptMess)}";
 
                 // The machine's configuration file is found by listing the .xml and .vmcx files in
@@ -164,12 +161,12 @@ namespace ObtaTix
                 + "$prova | out-file C:\\Users\\daje.txt" + Environment.NewLine
                 + "try {Invoke-Command -Session $Si -ArgumentList $Vpath -Scriptblock {$importjob = Import-VM -Path \"$args\" -copy " + newVMIDopt + VHD_DIR + "-asjob -Erroraction Stop}" + Environment.NewLine
                 + "do {[ObtaTix.varglobal]::importstatus = Invoke-Command -Session $Si -Scriptblock {$importJob.State}; [ObtaTix.varglobal]::multibar = Invoke-Command -Session $Si -Scriptblock {$ImportJob.Progress.PercentComplete}} while (([ObtaTix.varglobal]::importstatus -eq \"Running\") -or ([ObtaTix.varglobal]::importstatus -eq \"NotStarted\"))}" + Environment.NewLine
-                + "catch {[ObtaTix.varglobal]::ErrTestFlag = True; $VoidString = \"\" ;$TestERR = $Error[-1];$ErrShow = $TestErr.Exception.Message; [ObtaTix.IniWriteVMReport]::WriteMethod($i,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString -as [string[]], $ErrShow)}"
+                + "catch {[ObtaTix.varglobal]::flagfail = $True; $VoidString = \"\" ;$TestERR = $Error[-1];$ErrShow = $TestErr.Exception.Message; [ObtaTix.IniWriteVMReport]::WriteMethod($i,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString -as [string[]], $ErrShow)}"
                 + Destroy_Net_PATH + Environment.NewLine + "Remove-PSSession $Si -ErrorAction stop}" + Environment.NewLine +
 
                 "catch {\"ERRORE\"; [ObtaTix.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" + Environment.NewLine +
                     "$cat=new-object string[] $ErrN; $act=new-object string[] $ErrN; $Reas=new-object string[] $ErrN;$TargetN=new-object string[] $ErrN; $TargetT=new-object string[] $ErrN;$invkInfo=new-object string[] $ErrN; $ExceptMess=new-object string[] $ErrN;" + Environment.NewLine +
-                    "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
+                    "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT[$i]=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
                 "[ObtaTix.ErrorLogIniWrite]::WriteError($ErrN, $cat, $act, $Reas, $TargetN, $TargetT, $invkInfo, $ExceptMess)}";
 
 
