@@ -137,7 +137,7 @@ namespace ObtaTix
                  + "[ObtaTix.varglobal]::statesess = $Si.State" + Environment.NewLine
                  + "[ObtaTix.varglobal]::sessavail = $Si.Availability" + Environment.NewLine
                  + "$Vmach = [ObtaTix.varglobal]::VmachPath" + Environment.NewLine
-                 + "$Vmach | out-file C:\\Users\\jdoe\\documents\\ciao.txt" + Environment.NewLine
+                 + "$Vmach | out-file " + PsQuote(Path.Combine(Path.GetTempPath(), "ciao.txt")) + Environment.NewLine
                  + "$NasCredenziali | Out-file C:\\Users\\cred.txt" + Environment.NewLine
                  + Mount_Net_PATH + Environment.NewLine;
 
@@ -153,14 +153,14 @@ namespace ObtaTix
                 // The machine's configuration file is found by listing the .xml and .vmcx files in
                 // the remote "Virtual Machines" folder. That name is appended to the folder to
                 // form the Import-VM path.
-                string script2 = "try {$Vmach | out-file C:\\Users\\jdoe\\documents\\ciao2.txt ;Invoke-Command -Session $Si -Argumentlist $Vmach -script {test-path $args | out-file C:\\Users\\testpath.txt}" + Environment.NewLine
+                string script2 = "try {$Vmach | out-file " + PsQuote(Path.Combine(Path.GetTempPath(), "ciao2.txt")) + " ;Invoke-Command -Session $Si -Argumentlist $Vmach -script {test-path $args | out-file C:\\Users\\testpath.txt}" + Environment.NewLine
                 + "New-Variable -Name \"Vmachine\" -Value (Invoke-Command -Session $Si -ArgumentList $Vmach -Scriptblock {(get-childitem \"$args\\*.*\" -include *.xml,*.vmcx).name})" + Environment.NewLine
-                + "$Vmachine | out-file C:\\Users\\jdoe\\documents\\speriamo.txt" + Environment.NewLine
+                + "$Vmachine | out-file " + PsQuote(Path.Combine(Path.GetTempPath(), "speriamo.txt")) + Environment.NewLine
                 + "New-Variable -Name \"VPath\" -Value (\"$Vmach\\$Vmachine\") " + Environment.NewLine
                 + "$prova = $Vpath" + Environment.NewLine
                 + "$prova | out-file C:\\Users\\daje.txt" + Environment.NewLine
                 + "try {Invoke-Command -Session $Si -ArgumentList $Vpath -Scriptblock {$importjob = Import-VM -Path \"$args\" -copy " + newVMIDopt + VHD_DIR + "-asjob -Erroraction Stop}" + Environment.NewLine
-                + "do {[ObtaTix.varglobal]::importstatus = Invoke-Command -Session $Si -Scriptblock {$importJob.State}; [ObtaTix.varglobal]::multibar = Invoke-Command -Session $Si -Scriptblock {$ImportJob.Progress.PercentComplete}} while (([ObtaTix.varglobal]::importstatus -eq \"Running\") -or ([ObtaTix.varglobal]::importstatus -eq \"NotStarted\"))}" + Environment.NewLine
+                + "do {[ObtaTix.varglobal]::importstatus = Invoke-Command -Session $Si -Scriptblock {$importJob.State}; [ObtaTix.varglobal]::multibar = Invoke-Command -Session $Si -Scriptblock {$ImportJob.Progress.PercentComplete}} while (([ObtaTix.varglobal]::importstatus -eq \"Running\") -or ([ObtaTix.varglobal]::importstatus -eq \"NotStarted\")); if ([ObtaTix.varglobal]::importstatus -ne \"Completed\") {[ObtaTix.varglobal]::flagfail = $True}}" + Environment.NewLine
                 + "catch {[ObtaTix.varglobal]::flagfail = $True; $VoidString = \"\" ;$TestERR = $Error[-1];$ErrShow = $TestErr.Exception.Message; [ObtaTix.IniWriteVMReport]::WriteMethod($i,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString -as [string[]], $ErrShow)}"
                 + Destroy_Net_PATH + Environment.NewLine + "Remove-PSSession $Si -ErrorAction stop}" + Environment.NewLine +
 
@@ -186,6 +186,11 @@ namespace ObtaTix
                 varglobal.Pflag = true;
                 varglobal.check = true;
                 bool checkpwsh = true;
+                // errori dello stream gia' scritti nel log
+                int errlogged = 0;
+                // stato e disponibilita' della sessione al passaggio precedente
+                string statoPrec = varglobal.statesess;
+                string dispPrec = varglobal.sessavail;
 
                 varglobal.abortcalled = false;
                 // Busy-waits until the first script ends. Session state and availability reach
@@ -196,8 +201,9 @@ namespace ObtaTix
                     if (ps.Streams.Error.Count() != 0)
                     {
                         varglobal.Risultato = "E";
-                        foreach (ErrorRecord err in ps.Streams.Error)
+                        foreach (ErrorRecord err in ps.Streams.Error.Skip(errlogged))
                         {
+                            errlogged++;
                             varglobal.ErrorID = "EXCEXPT. ERR IN PS";
                             varglobal.Error = err.ToString();
                             Utility.log(varglobal.ErrorID + ": " + varglobal.Error);
@@ -227,12 +233,14 @@ namespace ObtaTix
                         string statoSess = varglobal.statesess;
                         string dispSess = varglobal.sessavail;
 
-                        if (varglobal.statesess == statoSess && varglobal.sessavail == dispSess)
+                        if (statoSess == statoPrec && dispSess == dispPrec)
                         {
                             varglobal.check = false;
                         }
                         else
                             varglobal.check = true;
+                        statoPrec = statoSess;
+                        dispPrec = dispSess;
 
                     }
                 }
@@ -240,6 +248,7 @@ namespace ObtaTix
                 // EndInvoke must come before Commands.Clear and the second AddScript, because a
                 // pipeline cannot be changed or reused while it is still running.
                 ps.EndInvoke(result);
+                ps.Streams.Error.DataAdded -= PSErrorAdd.Error_DataAdded;
 
                 varglobal.SflagText = true;
 
@@ -257,6 +266,8 @@ namespace ObtaTix
                         Utility.log(varglobal.ErrorID + ": " + varglobal.Error);
                     }
                 }
+
+                errlogged = ps.Streams.Error.Count;
 
                 Utility.log("Caricamento Script");
                 ps.AddScript(script2);
@@ -278,8 +289,9 @@ namespace ObtaTix
                     varglobal.ini.IniWriteValue("STATUS", "ImportState", varglobal.importstatus);
                     if (ps.Streams.Error.Count() != 0)
                     {
-                        foreach (ErrorRecord err in ps.Streams.Error)
+                        foreach (ErrorRecord err in ps.Streams.Error.Skip(errlogged))
                         {
+                            errlogged++;
                             varglobal.ErrorID = "EXCEXPT. ERR IN PS";
                             varglobal.Error = err.ToString();
                             Utility.log(varglobal.ErrorID + ": " + varglobal.Error);
@@ -326,6 +338,8 @@ namespace ObtaTix
                     varglobal.Risultato = "E";
 
                 }
+                ps.Dispose();
+                runspace.Dispose();
             }
             catch (Exception exc)
             {

@@ -36,6 +36,8 @@ namespace ObtaTix.Tests
             Assert.Contains(errori, r => r.StartsWith("Message0=") && r.Length > "Message0=".Length);
             for (int i = 0; i < errN; i++)
                 Assert.Contains(errori, r => r.StartsWith("TargetType" + i + "="));
+            // i file di debug si scrivono su ogni macchina: nessun errore viene da Out-File
+            Assert.DoesNotContain(errori, r => r.StartsWith("Activity") && r.EndsWith("=Out-File"));
             Assert.NotEmpty(File.ReadAllLines(Path.ChangeExtension(ini, ".log")));
         }
 
