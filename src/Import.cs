@@ -69,14 +69,12 @@ namespace ObtaTix
                     Destroy_Net_PATH = ";Invoke-Command -Session $Si -Script {NET USE " + PsQuote(sPercorsoDest) + " /delete }";
                 }
 
-                string username = user;
-                string password = pass;
                 SecureString secstr = new SecureString();
-                foreach (char c in password)
+                foreach (char c in pass)
                 {
                     secstr.AppendChar(c);
                 }
-                PSCredential credentials = new PSCredential(username, secstr);
+                PSCredential credentials = new PSCredential(user, secstr);
 
                 // backup del componente di destinazione
                 TestBackup.TestBKP(sPercorsoDest, user, pass, server, nomedominio, "", tempfolder, NewID, false, NetUser, NetPass, false);
@@ -104,14 +102,12 @@ namespace ObtaTix
 
                 if (necreds)
                 {
-                    string username2 = NetUser;
-                    string password2 = NetPass;
                     SecureString secstr2 = new SecureString();
-                    foreach (char c in password2)
+                    foreach (char c in NetPass)
                     {
                         secstr2.AppendChar(c);
                     }
-                    PSCredential credentials2 = new PSCredential(username2, secstr2);
+                    PSCredential credentials2 = new PSCredential(NetUser, secstr2);
 
                     ps.AddCommand("Set-Variable");
                     ps.AddParameter("Name", "NAScredenziali");
@@ -157,11 +153,10 @@ namespace ObtaTix
                 + "New-Variable -Name \"Vmachine\" -Value (Invoke-Command -Session $Si -ArgumentList $Vmach -Scriptblock {(get-childitem \"$args\\*.*\" -include *.xml,*.vmcx).name})" + Environment.NewLine
                 + "$Vmachine | out-file " + PsQuote(Path.Combine(Path.GetTempPath(), "speriamo.txt")) + Environment.NewLine
                 + "New-Variable -Name \"VPath\" -Value (\"$Vmach\\$Vmachine\") " + Environment.NewLine
-                + "$prova = $Vpath" + Environment.NewLine
-                + "$prova | out-file C:\\Users\\daje.txt" + Environment.NewLine
+                + "$Vpath | out-file C:\\Users\\daje.txt" + Environment.NewLine
                 + "try {Invoke-Command -Session $Si -ArgumentList $Vpath -Scriptblock {$importjob = Import-VM -Path \"$args\" -copy " + newVMIDopt + VHD_DIR + "-asjob -Erroraction Stop}" + Environment.NewLine
                 + "do {[ObtaTix.varglobal]::importstatus = Invoke-Command -Session $Si -Scriptblock {$importJob.State}; [ObtaTix.varglobal]::multibar = Invoke-Command -Session $Si -Scriptblock {$ImportJob.Progress.PercentComplete}} while (([ObtaTix.varglobal]::importstatus -eq \"Running\") -or ([ObtaTix.varglobal]::importstatus -eq \"NotStarted\")); if ([ObtaTix.varglobal]::importstatus -ne \"Completed\") {[ObtaTix.varglobal]::flagfail = $True}}" + Environment.NewLine
-                + "catch {[ObtaTix.varglobal]::flagfail = $True; $VoidString = \"\" ;$TestERR = $Error[-1];$ErrShow = $TestErr.Exception.Message; [ObtaTix.IniWriteVMReport]::WriteMethod($i,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString -as [string[]], $ErrShow)}"
+                + "catch {[ObtaTix.varglobal]::flagfail = $True; $VoidString = \"\" ;$ErrShow = $Error[-1].Exception.Message; [ObtaTix.IniWriteVMReport]::WriteMethod($i,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString,$VoidString -as [string[]], $ErrShow)}"
                 + Destroy_Net_PATH + Environment.NewLine + "Remove-PSSession $Si -ErrorAction stop}" + Environment.NewLine +
 
                 "catch {\"ERRORE\"; [ObtaTix.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" + Environment.NewLine +
