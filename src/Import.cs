@@ -190,7 +190,7 @@ namespace ObtaTix
                 varglobal.abortcalled = false;
                 // Busy-waits until the first script ends. Session state and availability reach
                 // this loop only through varglobal, written by the script.
-                while (!(result.IsCompleted))
+                while (!result.IsCompleted)
                 {
 
                     if (ps.Streams.Error.Count() != 0)
@@ -278,9 +278,9 @@ namespace ObtaTix
 
                 // While the import runs, the progress and job state that the script keeps writing
                 // to varglobal are copied to the status file on every pass.
-                while (!(result2.IsCompleted))
+                while (!result2.IsCompleted)
                 {
-                    varglobal.ini.IniWriteValue("STATUS", "Progress", (varglobal.multibar).ToString());
+                    varglobal.ini.IniWriteValue("STATUS", "Progress", varglobal.multibar.ToString());
                     varglobal.ini.IniWriteValue("STATUS", "ImportState", varglobal.importstatus);
                     if (ps.Streams.Error.Count() != 0)
                     {
